@@ -1,0 +1,89 @@
+using System;
+using System.Web;
+using System.Web.Security;
+using System.Security.Principal;
+
+namespace BelvaLix.Membership.Module
+{
+    /// <summary>
+    /// Module used to determine WHO we are, who made the current request, etc.
+    /// </summary>
+    public class RaldazaMembershipModule : IHttpModule
+    {
+        #region IHttpModule Members
+        public void Dispose()
+        {
+        }
+
+        public void Init(HttpApplication context)
+        {
+        }
+
+        private void context_EndRequest(object sender, EventArgs e)
+        {
+            HttpApplication app = (HttpApplication)sender;
+            HttpContext context = app.Context;
+            string isAuth = String.Empty;
+            string userName = String.Empty;
+
+            if (context.Session["BelvaLix_IsAuthenticated"] != null)
+            {
+                isAuth = context.Session["BelvaLix_IsAuthenticated"].ToString();
+            }
+            if (context.Session["BelvaLix_UserName"] != null)
+            {
+                userName = context.Session["BelvaLix_UserName"].ToString();
+            }
+            RaldazaMembershipIdentity userIdentity = new RaldazaMembershipIdentity();
+            if (isAuth.ToLower() != "true" || String.IsNullOrEmpty(userName))
+            {
+
+                userIdentity.IsAuthenticated = false;
+                userIdentity.Name = String.Empty;
+            }
+            else
+            {
+
+                userIdentity.IsAuthenticated = true;
+                userIdentity.Name = userName.ToString();
+            }
+            //update the current user with the authenicated identity
+            context.User = new RaldazaMembershipPrincipal(userIdentity);
+
+        }
+
+        private void context_AuthenticateRequest(object sender, EventArgs e)
+        {
+            HttpApplication app = (HttpApplication)sender;
+            HttpContext context = app.Context;
+            app.Modules["Session"].Init(app);
+            string isAuth = String.Empty;
+            string userName = String.Empty;
+
+            if (context.Request.Cookies["BelvaLix_IsAuthenticated"] != null)
+            {
+                isAuth = context.Request.Cookies["BelvaLix_IsAuthenticated"].Value;
+            }
+            if (context.Request.Cookies["BelvaLix_UserName"] != null)
+            {
+                userName = context.Request.Cookies["BelvaLix_UserName"].Value;
+            }
+            RaldazaMembershipIdentity userIdentity = new RaldazaMembershipIdentity();
+            if (String.IsNullOrEmpty(isAuth) || String.IsNullOrEmpty(userName))
+            {
+
+                userIdentity.IsAuthenticated = false;
+                userIdentity.Name = String.Empty;
+            }
+            else
+            {
+
+                userIdentity.IsAuthenticated = true;
+                userIdentity.Name = userName.ToString();
+            }
+            //update the current user with the authenicated identity
+            context.User = new RaldazaMembershipPrincipal(userIdentity);
+        }
+        #endregion
+    }
+}

@@ -1,0 +1,95 @@
+using System;
+using System.Reflection;
+using BelvaLix.Membership.Configuration;
+namespace BelvaLix.Membership
+{
+    /// <summary>
+    /// Builds the user provider named in the userProvider config section and caches the provider
+    /// and its settings for the process.
+    /// </summary>
+    internal static class UserProviderHelper
+    {
+        private static UserProviderSettings _settings;
+        private static UserProvider _provider;
+        public static UserProvider GetDefaultProvider()
+        {
+            if (_provider == null)
+            {
+                // The lock object is local, so two threads can still each create a provider on
+                // first use; the last assignment wins.
+                object _lockHelper = new object();
+                lock (_lockHelper)
+                {
+                    if (_provider == null)
+                    {
+                        UserProviderSettings settings = GetDefaultSettings();
+                        string assemblyName = settings.Provider;
+                        //去除最后一个句点后的部分后形成程序集名称
+                        //这里是个约定
+                        string typeName = assemblyName.Substring(0, assemblyName.LastIndexOf('.'));
+                        //加载此程序集
+                        Assembly sigleAssembly = Assembly.Load(typeName);
+                        if (sigleAssembly == null)
+                        {
+                            throw new Exception(string.Format("未能找到程序集：{0}", settings.Provider));
+                        }
+                        // CreateInstance returns null when the type is not found, which falls into
+                        // the not-a-provider error below.
+                        object o = sigleAssembly.CreateInstance(assemblyName);
+                        if (o is UserProvider)
+                        {
+                            UserProvider user = o as UserProvider;
+                            user.Settings = settings;
+                            _provider = user;
+                        }
+                        else
+                        {
+                            throw new Exception(string.Format("{0}不是User的供应程序", assemblyName));
+                        }
+                    }
+                }
+            }
+            return _provider;
+        }
+        /// <summary>
+        /// 获得默认设置
+        /// </summary>
+        /// <returns>UserProviderSettings类型,config中默认节点的设置信息</returns>
+        public static UserProviderSettings GetDefaultSettings()
+        {
+            if (_settings == null)
+            {
+                object _lockHelper = new object();
+                lock (_lockHelper)
+                {
+                    if (_settings == null)
+                    {
+                        UserProviderSection section = GetSection();
+                        // The default provider name picks the entry from the providers collection;
+                        // a name not found there yields null and the exception below.
+                        _settings = section.Providers[section.DefaultProvider];
+                        if (_settings == null)
+                        {
+                            throw new Exception(string.Format("未找到供应程序：{0}", section.DefaultProvider));
+                        }
+                    }
+                }
+            }
+            return _settings;
+        }
+        /// <summary>
+        /// 获得Config文件中配置节点信息
+        /// </summary>
+        /// <returns>UserProviderSection类型,config中userProvider节点的设置信息</returns>
+        public static UserProviderSection GetSection()
+        {
+            UserProviderSection section = System.Configuration.ConfigurationManager.GetSection("userProvider") as UserProviderSection;
+
+            if (section == null)
+            {
+                throw new Exception("未能发现userProvider配置节点");
+            }
+            return section;
+        }
+    }
+}
