@@ -162,9 +162,8 @@ namespace BelvaLix.Membership
                 users_node.Attributes.Append(att);
             }
             string values = XmlHelper.GetAttributeValue(users_node, attr);
-            // Strings are immutable and the result of Replace is thrown away, so an ID already
-            // present is appended a second time.
-            values.Replace(userID + ",", "");
+            // An ID already present is taken out first, so each ID stands in the list once.
+            values = ("," + values).Replace("," + userID + ",", ",").Substring(1);
             values = values + userID + ",";
             XmlHelper.SetAttributeValue(users_node, attr, values);
 
@@ -198,7 +197,7 @@ namespace BelvaLix.Membership
                 roles_node.Attributes.Append(att);
             }
             string values = XmlHelper.GetAttributeValue(roles_node, attr);
-            values.Replace(roleID + ",", "");
+            values = ("," + values).Replace("," + roleID + ",", ",").Substring(1);
             values = values + roleID + ",";
             XmlHelper.SetAttributeValue(roles_node, attr, values);
 
