@@ -65,7 +65,7 @@ namespace BelvaLix.Membership
                                    new SqlParameter("@Name",userName),
                                    new SqlParameter("@Sex",sex),
                                    new SqlParameter("@Profile",profile),
-                                   new SqlParameter("@Status",(int)UserStatus.Normal),
+                                   new SqlParameter("@Status",(object)(int)UserStatus.Normal),
                                    new SqlParameter("@Password",Encrypt(password))
                                };
             CreateUserStatus status;

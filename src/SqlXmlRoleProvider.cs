@@ -128,10 +128,9 @@ namespace BelvaLix.Membership
             ps[1] = new SqlParameter("@RoleName", info.RoleName);
             SqlHelper.ExecuteNonQuery(Connection, CommandType.StoredProcedure, "ChangeRole", ps);
 
-            // The XML node is updated in memory only; nothing here calls SaveXmlDocument, so the
-            // change reaches the file only when a later method saves.
             XmlNode node = XmlHelper.FindNode(Doc, NodeName,RoleID, info.RoleID,ConfigPath);
             XmlHelper.UpdateNode(node, info);
+            SaveXmlDocument();
         }
 
         /// <summary>
@@ -456,13 +455,11 @@ namespace BelvaLix.Membership
             XmlNode node = XmlHelper.FindNode(Doc, NodeName, RoleID, parentRoleID, ConfigPath);
             XmlNode nodeRoot = XmlHelper.FindNode(Doc,ConfigPath);
             if (node == null) return;
-            // Despite the name, this also deletes the parent role node after promoting its
-            // children to the root, and the SQL row is left untouched.
+            // The children move to the root; the parent role keeps its place.
             while (node.FirstChild != null)
             {
                 nodeRoot.AppendChild(node.FirstChild);
             }
-            XmlHelper.DeleteNode(node);
             SaveXmlDocument();
         }
 

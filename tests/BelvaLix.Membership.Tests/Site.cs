@@ -1,7 +1,12 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Net.Sockets;
+using System.Text.RegularExpressions;
+using System.Threading;
 using System.Web;
 using System.Web.Hosting;
+using System.Web.SessionState;
 using Xunit;
 
 namespace BelvaLix.Membership.Tests
@@ -38,10 +43,12 @@ namespace BelvaLix.Membership.Tests
             return dir;
         }
 
-        /// <summary>Runs a job of the facades with an HttpContext of the site.</summary>
+        /// <summary>Runs a job of the facades with an HttpContext of the site and a new session.</summary>
         public object Run(Func<object> job)
         {
             HttpContext.Current = new HttpContext(new SimpleWorkerRequest("Default.aspx", "", new StringWriter()));
+            SessionStateUtility.AddHttpSessionStateToContext(HttpContext.Current, new HttpSessionStateContainer("test", new SessionStateItemCollection(),
+                new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false));
             try { return job(); }
             finally { HttpContext.Current = null; }
         }
@@ -49,14 +56,32 @@ namespace BelvaLix.Membership.Tests
         public override object InitializeLifetimeService() { return null; }
     }
 
-    /// <summary>The example site as it is, shared by the tests of the collection "site".</summary>
+    /// <summary>
+    /// The example site as it is, shared by the tests of the collection "site", with the SQL Server
+    /// stand-in of stubs/SqlServer started on the port that the site's connection string names.
+    /// </summary>
     public class Site : IDisposable
     {
-        public readonly SiteHost Host = SiteHost.Create(config => config);
+        private readonly Process sqlServer;
+        public readonly SiteHost Host;
+
+        public Site()
+        {
+            string root = SiteHost.RepositoryRoot();
+            int port = int.Parse(Regex.Match(File.ReadAllText(Path.Combine(root, "example", "web.config")), @"127\.0\.0\.1,(\d+)").Groups[1].Value);
+            string server = Directory.GetFiles(Path.Combine(root, "stubs", "SqlServer", "bin"), "SqlServer.dll", SearchOption.AllDirectories)[0];
+            sqlServer = Process.Start(new ProcessStartInfo("dotnet", string.Format("\"{0}\" \"{1}\" {2}", server, Path.Combine(root, "src", "Membership.sql"), port)) { UseShellExecute = false });
+            for (int i = 0; i < 100; i++)
+            {
+                try { using (new TcpClient("127.0.0.1", port)) { break; } }
+                catch (SocketException) { Thread.Sleep(100); }
+            }
+            Host = SiteHost.Create(config => config);
+        }
 
         public object Run(Func<object> job) { return Host.Run(job); }
 
-        public void Dispose() { }
+        public void Dispose() { sqlServer.Kill(); }
     }
 
     [CollectionDefinition("site")]
