@@ -162,7 +162,10 @@ namespace BelvaLix.Membership {
         /// <param name="searchChildren">表示是否搜索子角色</param>
         /// <returns>将判断是否在某角色中（包括子角色）</returns>
         public virtual bool IsInRole(string roleID, bool searchChildren) {
-            return false;
+            foreach (RoleInfo role in Role.GetUserRoles(UserID)) {
+                if (role.RoleID == roleID) { return true; }
+            }
+            return searchChildren && Array.IndexOf(Role.GetUserRoles(UserID, 100), roleID) >= 0;
         }
 
         /// <summary>

@@ -17,9 +17,11 @@ namespace BelvaLix.Membership.Module
 
         public void Init(HttpApplication context)
         {
+            context.AuthenticateRequest += new EventHandler(context_AuthenticateRequest);
+            context.PostAcquireRequestState += new EventHandler(context_PostAcquireRequestState);
         }
 
-        private void context_EndRequest(object sender, EventArgs e)
+        private void context_PostAcquireRequestState(object sender, EventArgs e)
         {
             HttpApplication app = (HttpApplication)sender;
             HttpContext context = app.Context;

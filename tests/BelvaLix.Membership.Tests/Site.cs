@@ -53,6 +53,49 @@ namespace BelvaLix.Membership.Tests
             finally { HttpContext.Current = null; }
         }
 
+        /// <summary>
+        /// Runs a whole request for Default.aspx through the ASP.NET pipeline, modules included; the
+        /// cookie goes with it and comes back as the response set it.
+        /// </summary>
+        public string Request(string query, ref string cookie)
+        {
+            PageRequest request = new PageRequest(query, cookie, new StringWriter());
+            HttpRuntime.ProcessRequest(request);
+            request.Done.WaitOne(60000);
+            cookie = request.Cookie;
+            return request.Output.ToString();
+        }
+
+        private class PageRequest : SimpleWorkerRequest
+        {
+            public readonly StringWriter Output;
+            public readonly ManualResetEvent Done = new ManualResetEvent(false);
+            public string Cookie;
+
+            public PageRequest(string query, string cookie, StringWriter output) : base("Default.aspx", query, output)
+            {
+                Output = output;
+                Cookie = cookie;
+            }
+
+            public override string GetKnownRequestHeader(int index)
+            {
+                return index == HeaderCookie ? Cookie : base.GetKnownRequestHeader(index);
+            }
+
+            public override void SendKnownResponseHeader(int index, string value)
+            {
+                if (index == HeaderSetCookie) { Cookie = value.Split(';')[0]; }
+            }
+
+            public override void SendUnknownResponseHeader(string name, string value)
+            {
+                if (name == "Set-Cookie") { Cookie = value.Split(';')[0]; }
+            }
+
+            public override void EndOfRequest() { Done.Set(); }
+        }
+
         public override object InitializeLifetimeService() { return null; }
     }
 
