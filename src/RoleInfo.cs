@@ -45,9 +45,7 @@ namespace BelvaLix.Membership
         /// </summary>
         public string Manager
         {
-            // Returns only the first manager, and throws if the stored string holds no non-empty
-            // entry.
-            get { return manager.Split(",".ToCharArray(),StringSplitOptions.RemoveEmptyEntries)[0]; }
+            get { return manager.Trim(','); }
             // The wrapping commas let a caller search for ",id," without matching inside a longer
             // ID.
             set { this.manager = "," + value + ","; }

@@ -118,10 +118,11 @@ namespace BelvaLix.Membership.Tests
             {
                 Role.Add(new RoleInfo { RoleID = "r5.a", RoleName = "A", Manager = "boss5" }, "");
                 Role.Add(new RoleInfo { RoleID = "r5.b", RoleName = "B", Manager = "xboss5" }, "");
+                Role.Add(new RoleInfo { RoleID = "r5.c", RoleName = "C", Manager = "erin5,frank5" }, "");
                 return string.Join(",", Ids(Role.GetManagerRoles("boss5")), string.Join("/", Role.GetRoleManagers("r5.a")),
-                    Ids(Role.GetManagerRoles("xboss5")));
+                    Ids(Role.GetManagerRoles("xboss5")), string.Join("/", Role.GetRoleManagers("r5.c")), Ids(Role.GetManagerRoles("frank5")));
             });
-            Assert.Equal("r5.a,boss5,r5.b", results);
+            Assert.Equal("r5.a,boss5,r5.b,erin5/frank5,r5.c", results);
         }
 
         [Fact]
