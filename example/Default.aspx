@@ -30,7 +30,7 @@
     <p>Name: <%= HttpUtility.HtmlEncode(Context.User.Identity.Name) %></p>
     <p>IsAuthenticated: <%= Context.User.Identity.IsAuthenticated %></p>
     <% if (!String.IsNullOrEmpty(Request["role"])) { %>
-    <p>IsInRole(<%= HttpUtility.HtmlEncode(Request["role"]) %>): <%= Context.User.Identity.IsAuthenticated && Context.User.IsInRole(Request["role"]) %></p>
+    <p>IsInRole(<%= HttpUtility.HtmlEncode(Request["role"]) %>): <%= Context.User.IsInRole(Request["role"]) %></p>
     <% } %>
 </body>
 </html>

@@ -28,11 +28,12 @@ namespace BelvaLix.Membership.Module
             string isAuth = String.Empty;
             string userName = String.Empty;
 
-            if (context.Session["BelvaLix_IsAuthenticated"] != null)
+            // A request whose handler takes no session state (a static file) has no Session.
+            if (context.Session != null && context.Session["BelvaLix_IsAuthenticated"] != null)
             {
                 isAuth = context.Session["BelvaLix_IsAuthenticated"].ToString();
             }
-            if (context.Session["BelvaLix_UserName"] != null)
+            if (context.Session != null && context.Session["BelvaLix_UserName"] != null)
             {
                 userName = context.Session["BelvaLix_UserName"].ToString();
             }
@@ -58,31 +59,11 @@ namespace BelvaLix.Membership.Module
         {
             HttpApplication app = (HttpApplication)sender;
             HttpContext context = app.Context;
-            app.Modules["Session"].Init(app);
-            string isAuth = String.Empty;
-            string userName = String.Empty;
-
-            if (context.Request.Cookies["BelvaLix_IsAuthenticated"] != null)
-            {
-                isAuth = context.Request.Cookies["BelvaLix_IsAuthenticated"].Value;
-            }
-            if (context.Request.Cookies["BelvaLix_UserName"] != null)
-            {
-                userName = context.Request.Cookies["BelvaLix_UserName"].Value;
-            }
+            // The client's own cookies prove nothing, so the request is anonymous until
+            // PostAcquireRequestState reads the session that User.Login wrote.
             RaldazaMembershipIdentity userIdentity = new RaldazaMembershipIdentity();
-            if (String.IsNullOrEmpty(isAuth) || String.IsNullOrEmpty(userName))
-            {
-
-                userIdentity.IsAuthenticated = false;
-                userIdentity.Name = String.Empty;
-            }
-            else
-            {
-
-                userIdentity.IsAuthenticated = true;
-                userIdentity.Name = userName.ToString();
-            }
+            userIdentity.IsAuthenticated = false;
+            userIdentity.Name = String.Empty;
             //update the current user with the authenicated identity
             context.User = new RaldazaMembershipPrincipal(userIdentity);
         }

@@ -31,7 +31,7 @@ namespace BelvaLix.Membership.Module
         public bool IsInRole(string role)
         {
             User user = new User(this.Identity.Name);
-            if (user == null)
+            if (user.IsEmpty)
             {
                 return false;
             }

@@ -54,12 +54,12 @@ namespace BelvaLix.Membership.Tests
         }
 
         /// <summary>
-        /// Runs a whole request for Default.aspx through the ASP.NET pipeline, modules included; the
-        /// cookie goes with it and comes back as the response set it.
+        /// Runs a whole request for the page (Default.aspx unless named) through the ASP.NET pipeline,
+        /// modules included; the cookie goes with it and comes back as the response set it.
         /// </summary>
-        public string Request(string query, ref string cookie)
+        public string Request(string query, ref string cookie, string page = "Default.aspx")
         {
-            PageRequest request = new PageRequest(query, cookie, new StringWriter());
+            PageRequest request = new PageRequest(page, query, cookie, new StringWriter());
             HttpRuntime.ProcessRequest(request);
             request.Done.WaitOne(60000);
             cookie = request.Cookie;
@@ -72,7 +72,7 @@ namespace BelvaLix.Membership.Tests
             public readonly ManualResetEvent Done = new ManualResetEvent(false);
             public string Cookie;
 
-            public PageRequest(string query, string cookie, StringWriter output) : base("Default.aspx", query, output)
+            public PageRequest(string page, string query, string cookie, StringWriter output) : base(page, query, output)
             {
                 Output = output;
                 Cookie = cookie;
@@ -94,6 +94,8 @@ namespace BelvaLix.Membership.Tests
             }
 
             public override void EndOfRequest() { Done.Set(); }
+
+            public override void SendResponseFromFile(string filename, long offset, long length) { Output.Write(File.ReadAllText(filename)); }
         }
 
         public override object InitializeLifetimeService() { return null; }

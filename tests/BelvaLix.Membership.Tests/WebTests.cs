@@ -30,9 +30,19 @@ namespace BelvaLix.Membership.Tests
 
             string stranger = null;
             Assert.Contains("Login: False", site.Host.Request("login=1&user=w2.user&password=wrong", ref stranger));
-            string anonymous = site.Host.Request("", ref stranger);
+            string anonymous = site.Host.Request("role=w2.role", ref stranger);
             Assert.Contains("Name: </p>", anonymous);
             Assert.Contains("IsAuthenticated: False", anonymous);
+            Assert.Contains("IsInRole(w2.role): False", anonymous);
+            Assert.Contains("set -euo pipefail", site.Host.Request("", ref cookie, "run.sh"));
+        }
+
+        [Fact]
+        public void CookiesTheClientSetsAuthenticateNobody()
+        {
+            SiteHost host = SiteHost.Create(config => config.Replace("<system.web>", "<system.web><authorization><deny users=\"?\" /></authorization>"));
+            string cookie = "BelvaLix_IsAuthenticated=true; BelvaLix_UserName=w2.user";
+            Assert.DoesNotContain("IsAuthenticated:", host.Request("", ref cookie));
         }
 
         [Fact]
