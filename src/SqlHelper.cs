@@ -75,13 +75,11 @@ namespace BelvaLix.Membership
         {
             SqlCommand cmd = new SqlCommand();
 
-            // Closes the transaction's connection after the command, so later commands in the same
-            // transaction cannot run on it.
+            // The transaction's connection stays open for the caller's later commands and commit.
             PrepareCommand(cmd, trans.Connection, trans, cmdType, cmdText, commandParameters);
             int val = cmd.ExecuteNonQuery();
 
             cmd.Parameters.Clear();
-            if (trans.Connection.State == ConnectionState.Open) trans.Connection.Close();
 
             return val;
         }

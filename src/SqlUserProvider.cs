@@ -75,8 +75,10 @@ namespace BelvaLix.Membership
                 SqlHelper.ExecuteNonQuery(this.ConnectionString, CommandType.StoredProcedure, "AddUser", paras);
                 status = CreateUserStatus.Succeed;
             }
-            catch
+            catch (SqlException ex)
             {
+                // 2627 and 2601 are a repeated key; any other error is the caller's to see.
+                if (ex.Number != 2627 && ex.Number != 2601) throw;
                 status = CreateUserStatus.UserRepeat;
             }
             return status;
@@ -178,7 +180,7 @@ namespace BelvaLix.Membership
             sql = string.Format(sql, timeType);
             SqlParameter[] paras ={
                                    new SqlParameter("@beginTime",beginTime.Date),
-                                   new SqlParameter("@endTime",endTime.Date)};
+                                   new SqlParameter("@endTime",endTime.Date.AddDays(1).AddMilliseconds(-3))};
             List<UserInfo> userInfos = new List<UserInfo>();
             
             using (SqlDataReader reader = SqlHelper.ExecuteReader(this.ConnectionString,
@@ -274,7 +276,7 @@ namespace BelvaLix.Membership
             {
                 StringBuilder sb = new StringBuilder();
                 MD5 md5 = new MD5CryptoServiceProvider();
-                byte[] b = Encoding.ASCII.GetBytes(password);
+                byte[] b = Encoding.UTF8.GetBytes(password);
                 byte[] h = md5.ComputeHash(b);
 
                 foreach (byte b2 in h)

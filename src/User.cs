@@ -59,13 +59,16 @@ namespace BelvaLix.Membership {
                                 p.SetValue(this, Convert.ChangeType(n.InnerText, p.PropertyType), null);
                             } else if (p.PropertyType.IsClass) {
                                 XmlSerializer serializer = new XmlSerializer(p.PropertyType);
-                                string xml = n.OuterXml;
+                                // The saved children go back under the root element that the
+                                // serializer expects for the type.
+                                XmlTypeMapping mapping = new XmlReflectionImporter().ImportTypeMapping(p.PropertyType);
+                                string xml = string.Format("<{0} xmlns=\"{1}\">{2}</{0}>", mapping.ElementName, mapping.Namespace, n.InnerXml);
                                 //为创建的对象赋值，从字符串中构造对象
-                                byte[] loObject = System.Text.Encoding.Default.GetBytes(xml);
+                                byte[] loObject = System.Text.Encoding.UTF8.GetBytes(xml);
                                 System.IO.MemoryStream mem = new System.IO.MemoryStream(loObject);
                                 mem.Position = 0;
                                 XmlReader xreader = XmlReader.Create(mem);
-                                object csr = serializer.Deserialize(xreader, "gb2312");
+                                object csr = serializer.Deserialize(xreader);
                                 p.SetValue(this, csr, null);
                                 mem.Dispose();
                             }
@@ -386,9 +389,9 @@ namespace BelvaLix.Membership {
                     } else {
                         x = xDoc.CreateElement(attr.Name);
                     }
-                    // A marked property that is null makes v.GetType() throw, so marked properties
-                    // must always hold a value when saving.
+                    // A marked property that is null is left out, and stays null when loaded.
                     object v = p.GetValue(this, null);
+                    if (v == null) continue;
                     //判断属性类型
                     if (v.GetType().Name == TypeCode.String.ToString() || v.GetType().IsValueType || v.GetType().IsEnum) {
                         x.InnerText = v.ToString();
@@ -401,8 +404,8 @@ namespace BelvaLix.Membership {
                         readerdoc.Load(loMemory);
                         loMemory.Dispose();
                         // Only the inner XML of the serialized root is kept, placed under the
-                        // element named for the property; loading later deserializes that
-                        // element's OuterXml.
+                        // element named for the property; loading puts it back under the type's
+                        // root element.
                         x.InnerXml = readerdoc.DocumentElement.InnerXml;
                     }
                     root.AppendChild(x);
@@ -416,17 +419,14 @@ namespace BelvaLix.Membership {
 
         #region 提供者
         private static UserProvider provider;
+        private static readonly object Locker = new object();
         /// <summary>
         /// 获得默认提供者
         /// </summary>
         private static UserProvider Provider {
             get {
                 if (provider == null) {
-                    // A new lock object is created on every call, so the lock never excludes
-                    // another thread; the actual single instance comes from UserProviderHelper
-                    // caching its own provider.
-                    object o = new object();
-                    lock (o) {
+                    lock (Locker) {
                         if (provider == null) {
                             provider = UserProviderHelper.GetDefaultProvider();
                         }

@@ -11,14 +11,12 @@ namespace BelvaLix.Membership
     {
         private static UserProviderSettings _settings;
         private static UserProvider _provider;
+        private static readonly object Locker = new object();
         public static UserProvider GetDefaultProvider()
         {
             if (_provider == null)
             {
-                // The lock object is local, so two threads can still each create a provider on
-                // first use; the last assignment wins.
-                object _lockHelper = new object();
-                lock (_lockHelper)
+                lock (Locker)
                 {
                     if (_provider == null)
                     {
@@ -59,8 +57,7 @@ namespace BelvaLix.Membership
         {
             if (_settings == null)
             {
-                object _lockHelper = new object();
-                lock (_lockHelper)
+                lock (Locker)
                 {
                     if (_settings == null)
                     {

@@ -15,6 +15,13 @@ namespace BelvaLix.Membership.Tests
         public string City { get; set; }
         [CustomProperty(Name = "Age")]
         public int Years { get; set; }
+        [CustomProperty]
+        public Address Home { get; set; }
+    }
+
+    public class Address
+    {
+        public string Street;
     }
 
     [Collection("site")]
@@ -38,11 +45,12 @@ namespace BelvaLix.Membership.Tests
             {
                 Member member = new Member { UserID = "u1.member", UserName = "Member", City = "Xi'an", Years = 3 };
                 member.AddThis("pw");
-                return string.Join(",", User.CreateUser("u1.a", "A", "pw", true), User.CreateUser("u1.b", "B", false, "<Profile><City>Paris</City></Profile>", "pw"),
+                new Member { UserID = "u1.blank", UserName = "Blank" }.AddThis("pw");
+                return string.Join(",", new Member("u1.blank").City == null, User.CreateUser("u1.a", "A", "pw", true), User.CreateUser("u1.b", "B", false, "<Profile><City>Paris</City></Profile>", "pw"),
                     User.Add(new UserInfo { UserID = "u1.c", Name = "C", Profile = "" }, "pw"), User.CreateUser("u1.a", "Again", "pw", false),
                     User.GetUserInfo("u1.a").Name, new Member("u1.b").City, new Member("u1.member").City);
             });
-            Assert.Equal("Succeed,Succeed,Succeed,UserRepeat,A,Paris,Xi'an", results);
+            Assert.Equal("True,Succeed,Succeed,Succeed,UserRepeat,A,Paris,Xi'an", results);
         }
 
         [Fact]
@@ -65,12 +73,12 @@ namespace BelvaLix.Membership.Tests
             string results = (string)site.Run(() =>
             {
                 User.CreateUser("u3.a", "Before", "pw", true);
-                Member member = new Member("u3.a") { UserName = "After", Sex = false, City = "Lyon", Years = 41 };
+                Member member = new Member("u3.a") { UserName = "After", Sex = false, City = "Lyon", Years = 41, Home = new Address { Street = "长安街" } };
                 member.Save();
                 Member again = new Member("u3.a");
-                return string.Join(",", again.UserName, again.Sex, again.City, again.Years, again.LastUpdateTime.Date == DateTime.Today);
+                return string.Join(",", again.UserName, again.Sex, again.City, again.Years, again.Home.Street, again.LastUpdateTime.Date == DateTime.Today);
             });
-            Assert.Equal("After,False,Lyon,41,True", results);
+            Assert.Equal("After,False,Lyon,41,长安街,True", results);
         }
 
         [Fact]
@@ -92,7 +100,7 @@ namespace BelvaLix.Membership.Tests
             {
                 new Member { UserID = "u5.a", UserName = "Listed", City = "Turin", Years = 1 }.AddThis("pw");
                 return string.Join(",", User.GetUsers().Any(u => u.UserID == "u5.a"), User.GetUsers(UserStatus.Normal).Any(u => u.UserID == "u5.a"),
-                    User.GetUsers(TimeType.RegisterTime, DateTime.Today.AddDays(-1), DateTime.Today.AddDays(1)).Any(u => u.UserID == "u5.a"),
+                    User.GetUsers(TimeType.RegisterTime, DateTime.Today.AddDays(-1), DateTime.Today).Any(u => u.UserID == "u5.a"),
                     User.GetUsers(TimeType.RegisterTime, DateTime.Today.AddDays(-9), DateTime.Today.AddDays(-8)).Any(u => u.UserID == "u5.a"),
                     string.Join("/", User.GetUsers("City", "Turin")),
                     Provider().GetUsers("SELECT Name FROM [User] WHERE UserID = 'u5.a'").Tables[0].Rows[0][0]);
@@ -123,12 +131,14 @@ namespace BelvaLix.Membership.Tests
             string results = (string)site.Run(() =>
             {
                 User.CreateUser("u7.md5", "Hashed", "secret", true);
+                User.CreateUser("u7.cn", "Chinese", "密码", true);
                 SqlUserProvider plain = Provider();
                 plain.Settings = new UserProviderSettings { Name = "plain", Provider = plain.Settings.Provider, ConnectionString = plain.Settings.ConnectionString, PasswordEncrypt = PasswordEncrypt.None };
                 plain.CreateUser("u7.plain", "Plain", "secret", true);
-                return string.Join(",", User.Login("u7.md5", "secret"), plain.Login("u7.md5", "secret"), plain.Login("u7.plain", "secret"), User.Login("u7.plain", "secret"));
+                return string.Join(",", User.Login("u7.md5", "secret"), plain.Login("u7.md5", "secret"), plain.Login("u7.plain", "secret"), User.Login("u7.plain", "secret"),
+                    User.Login("u7.cn", "密码"), User.Login("u7.cn", "口令"));
             });
-            Assert.Equal("True,False,True,False", results);
+            Assert.Equal("True,False,True,False,True,False", results);
         }
     }
 }
