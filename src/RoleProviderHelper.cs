@@ -70,10 +70,10 @@ namespace BelvaLix.Membership
                         object provider = providerAssembly.CreateInstance(providerTypeName);
                         if ((provider) is RoleProvider)
                         {
-                            _provider = provider as RoleProvider;
-                            // Settings are attached before the instance is returned, so callers
+                            // Settings are attached before the instance is published, so callers
                             // never see a provider without its configuration.
-                            _provider.Settings = settings;
+                            ((RoleProvider)provider).Settings = settings;
+                            _provider = provider as RoleProvider;
                             return _provider;
                         }
                         else

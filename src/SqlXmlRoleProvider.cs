@@ -38,14 +38,15 @@ namespace BelvaLix.Membership
                 if (_doc == null)
                 {
                     _doc = new XmlDocument();
-                    // The finally block runs even when Load throws, so a missing file still yields
-                    // a usable document with a membership root and a roles node; the load
-                    // exception itself still propagates to this caller.
+                    // A file that is missing or cannot be parsed gives way to the document as loaded
+                    // so far, and the finally block adds a membership root and a roles node.
                     try
                     {
                         //加载
                         _doc.Load(HttpContext.Current.Server.MapPath(Settings.ConfigFile));
                     }
+                    catch (System.IO.FileNotFoundException) { }
+                    catch (XmlException) { }
                     finally
                     {
                         //检查文档是否存在根节点
@@ -387,10 +388,11 @@ namespace BelvaLix.Membership
             List<string> listRoleID = new List<string>();
             foreach (RoleInfo info in roles)
             {
-                // A role that exists in SQL but has no XML node passes null to GetChildNode; no
-                // null check is made on node or on the returned list here.
+                // A role that exists in SQL but has no XML node has no child roles.
                 XmlNode node = XmlHelper.FindNode(Doc, NodeName,RoleID, info.RoleID, ConfigPath);
+                if (node == null) continue;
                 XmlNodeList childs = XmlHelper.GetChildNode(node, deep);
+                if (childs == null) continue;
                 List<string> ids = new List<string>();
                 for (int k = 0; k < childs.Count; k++)
                 {

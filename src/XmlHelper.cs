@@ -67,7 +67,7 @@ namespace BelvaLix.Membership
                     }
 
                     //把对象的值保存到xml数据的当前结点中。
-                    attribute.Value = item.GetValue(info, null).ToString();
+                    attribute.Value = Convert.ToString(item.GetValue(info, null));
                 }
             }
         }
@@ -140,8 +140,11 @@ namespace BelvaLix.Membership
             }
             else
             {
+                // Down to deep levels: fewer element ancestors than the node's depth plus deep.
+                int depth = 0;
+                for (XmlNode p = node; p.ParentNode != null; p = p.ParentNode) depth++;
                 //xpath语法在此 http://www.w3school.com.cn/xpath/xpath_functions.asp
-                return node.SelectNodes("descendant::*");
+                return node.SelectNodes(string.Format("descendant::*[count(ancestor::*) < {0}]", depth + deep));
             }
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Web;
+using BelvaLix.Membership.Configuration;
 using Xunit;
 
 namespace BelvaLix.Membership.Tests
@@ -34,12 +35,13 @@ namespace BelvaLix.Membership.Tests
                 Role.Add(new RoleInfo { RoleID = "r1.top", RoleName = "Top", Manager = "m1" }, "");
                 Role.Add<Department>(new Department { RoleID = "r1.dep", RoleName = "Dep", Manager = "m1", Code = "D-1", Level = 2 }, "r1.top");
                 Role.Add(new RoleInfo { RoleID = "r1.orphan", RoleName = "Orphan", Manager = "m1" }, "r1.unknown");
+                Role.Add<Department>(new Department { RoleID = "r1.blank", RoleName = "Blank", Manager = "m1" }, "r1.top");
                 Department department = Role.GetRole<Department>("r1.dep");
                 string xml = File.ReadAllText(HttpContext.Current.Server.MapPath("~/App_Data/roles.xml"));
                 return string.Join(",", Ids(Role.GetChildRoles("r1.top")), Role.GetChildRoles("", 1).Contains("r1.orphan"),
                     department.RoleName, department.Code, department.Level, xml.Contains("roleID=\"r1.dep\""));
             });
-            Assert.Equal("r1.dep,True,Dep,D-1,2,True", results);
+            Assert.Equal("r1.blank/r1.dep,True,Dep,D-1,2,True", results);
         }
 
         [Fact]
@@ -103,12 +105,17 @@ namespace BelvaLix.Membership.Tests
                 User.CreateUser("r4.user", "Member", "pw", true);
                 Role.AddUserToRole("r4.user", "r4.a");
                 Role.AddUserToRole("r4.user", "r4.a");
+                // A role whose node is in another roles file, one that does not exist yet.
+                SqlXmlRoleProvider other = new SqlXmlRoleProvider { Settings = new RoleProviderSettings { Name = "other", Provider = "BelvaLix.Membership.SqlXmlRoleProvider",
+                    ConnectionString = "Membership", ConfigFile = "~/App_Data/r4-roles.xml" } };
+                other.Add(new RoleInfo { RoleID = "r4.elsewhere", RoleName = "E", Manager = "m4" }, "");
+                Role.AddUserToRole("r4.user", "r4.elsewhere");
                 string before = string.Join(",", Ids(Role.GetUserRoles("r4.user")), string.Join("/", Role.GetUserRoles("r4.user", 100)),
                     string.Join("/", Role.GetRoleUsers("r4.a").Select(u => u.UserID + ":" + u.Name)));
                 Role.RemoveUserInRole("r4.user", "r4.a");
                 return before + "," + Role.GetUserRoles("r4.user").Count + "," + Role.GetRoleUsers("r4.a").Count;
             });
-            Assert.Equal("r4.a,r4.b,r4.user:Member,0,0", results);
+            Assert.Equal("r4.a/r4.elsewhere,r4.b,r4.user:Member,1,0", results);
         }
 
         [Fact]
