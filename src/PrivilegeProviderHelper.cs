@@ -67,8 +67,9 @@ namespace BelvaLix.Membership
                         object provider = providerAssembly.CreateInstance(providerTypeName);
                         if ((provider) is PrivilegeProvider)
                         {
+                            // Settings are attached before the instance is published.
+                            ((PrivilegeProvider)provider).Settings = settings;
                             _provider = provider as PrivilegeProvider;
-                            _provider.Settings = settings;
                             return _provider;
                         }
                         else

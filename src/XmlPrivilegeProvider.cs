@@ -22,7 +22,8 @@ namespace BelvaLix.Membership
             }
         }
         /// <summary>
-        /// Loaded once per provider instance and cached. Missing root and privileges elements are
+        /// Loaded once per provider instance and cached. A file that is missing or cannot be parsed
+        /// gives way to the document as loaded so far; missing root and privileges elements are
         /// created in memory so later lookups find their parent.
         /// </summary>
         private XmlDocument Doc
@@ -39,6 +40,8 @@ namespace BelvaLix.Membership
                     {
                         this._Doc.Load(configPath);
                     }
+                    catch (System.IO.FileNotFoundException) { }
+                    catch (XmlException) { }
                     finally
                     {
                         if (this._Doc.DocumentElement == null || this._Doc.DocumentElement.Name != "membership")
@@ -212,10 +215,10 @@ namespace BelvaLix.Membership
         {
             List<string> list = new List<string>();
             XmlNode parent = XmlHelper.FindNode(this.Doc, ConfigPath);
-            // Non-element children such as comments have null Attributes, so indexing them throws.
+            // Non-element children such as comments have null Attributes and are skipped.
             foreach (XmlNode node in parent)
             {
-                XmlAttribute att = node.Attributes[Code];
+                XmlAttribute att = node.Attributes == null ? null : node.Attributes[Code];
                 if (att != null && att.Value != "")
                 {
                     list.Add(att.Value);

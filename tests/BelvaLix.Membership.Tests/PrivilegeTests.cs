@@ -1,4 +1,8 @@
 using System;
+using System.IO;
+using System.Linq;
+using System.Web;
+using BelvaLix.Membership.Configuration;
 using Xunit;
 
 namespace BelvaLix.Membership.Tests
@@ -8,6 +12,12 @@ namespace BelvaLix.Membership.Tests
     {
         private readonly Site site;
         public PrivilegeTests(Site site) { this.site = site; }
+
+        /// <summary>An XmlPrivilegeProvider of the site over another privileges file.</summary>
+        private static XmlPrivilegeProvider Provider(string configFile)
+        {
+            return new XmlPrivilegeProvider { Settings = new PrivilegeProviderSettings { Name = "other", Provider = "BelvaLix.Membership.XmlPrivilegeProvider", ConfigFile = configFile } };
+        }
 
         [Fact]
         public void GrantAndRevokeListEachIdOnce()
@@ -27,10 +37,12 @@ namespace BelvaLix.Membership.Tests
                 Privilege.RemoveUserInPrivilege("p1.edit", "u2", false);
                 Privilege.RemoveRoleInPrivilege("p1.edit", "r1", true);
                 Privilege.RemoveRoleInPrivilege("p1.edit", "r2", false);
+                XmlPrivilegeProvider fresh = Provider("~/App_Data/p1-privileges.xml");
+                fresh.AddUserToPrivilege("p1.new", "u1", true);
                 return before + "/" + string.Join(",", Privilege.AllowUsers("p1.edit")) + "|" + Privilege.DenyUsers("p1.edit").Length
-                    + "|" + Privilege.AllowRoles("p1.edit").Length + "|" + Privilege.DenyRoles("p1.edit").Length;
+                    + "|" + Privilege.AllowRoles("p1.edit").Length + "|" + Privilege.DenyRoles("p1.edit").Length + "/" + string.Join(",", fresh.AllowUsers("p1.new"));
             });
-            Assert.Equal("xu1,u1|u2|r1|r2/xu1|0|0|0", lists);
+            Assert.Equal("xu1,u1|u2|r1|r2/xu1|0|0|0/u1", lists);
         }
 
         [Fact]
@@ -40,10 +52,15 @@ namespace BelvaLix.Membership.Tests
             {
                 Privilege.AddUserToPrivilege("p2.read", "u1", true);
                 Privilege.AddRoleToPrivilege("p2.write", "r1", false);
-                return Privilege.GetAllPrivileges();
+                File.WriteAllText(HttpContext.Current.Server.MapPath("~/App_Data/p2-privileges.xml"),
+                    "<membership><privileges><!-- kept --><privilege code=\"p2.old\" /></privileges></membership>");
+                File.WriteAllText(HttpContext.Current.Server.MapPath("~/App_Data/p2-broken.xml"), "<membership><privileges>");
+                return Privilege.GetAllPrivileges().Concat(Provider("~/App_Data/p2-privileges.xml").GetAllPrivileges())
+                    .Concat(Provider("~/App_Data/p2-broken.xml").GetAllPrivileges()).ToArray();
             });
             Assert.Contains("p2.read", codes);
             Assert.Contains("p2.write", codes);
+            Assert.Contains("p2.old", codes);
         }
 
         [Fact]
