@@ -21,28 +21,28 @@ namespace BelvaLix.Membership
                     if (_provider == null)
                     {
                         UserProviderSettings settings = GetDefaultSettings();
-                        string assemblyName = settings.Provider;
+                        string providerTypeName = settings.Provider;
                         //去除最后一个句点后的部分后形成程序集名称
                         //这里是个约定
-                        string typeName = assemblyName.Substring(0, assemblyName.LastIndexOf('.'));
+                        string assemblyName = providerTypeName.Substring(0, providerTypeName.LastIndexOf('.'));
                         //加载此程序集
-                        Assembly sigleAssembly = Assembly.Load(typeName);
-                        if (sigleAssembly == null)
+                        Assembly providerAssembly = Assembly.Load(assemblyName);
+                        if (providerAssembly == null)
                         {
                             throw new Exception(string.Format("未能找到程序集：{0}", settings.Provider));
                         }
                         // CreateInstance returns null when the type is not found, which falls into
                         // the not-a-provider error below.
-                        object o = sigleAssembly.CreateInstance(assemblyName);
-                        if (o is UserProvider)
+                        object provider = providerAssembly.CreateInstance(providerTypeName);
+                        if (provider is UserProvider)
                         {
-                            UserProvider user = o as UserProvider;
-                            user.Settings = settings;
-                            _provider = user;
+                            UserProvider userProvider = provider as UserProvider;
+                            userProvider.Settings = settings;
+                            _provider = userProvider;
                         }
                         else
                         {
-                            throw new Exception(string.Format("{0}不是User的供应程序", assemblyName));
+                            throw new Exception(string.Format("{0}不是User的供应程序", providerTypeName));
                         }
                     }
                 }
