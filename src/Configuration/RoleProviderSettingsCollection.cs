@@ -9,7 +9,6 @@ namespace BelvaLix.Membership.Configuration
     [ConfigurationCollection(typeof(RoleProviderSettings))]
     public sealed class RoleProviderSettingsCollection : ConfigurationElementCollection
     {
-        private string currentRuleProvider = string.Empty;
         protected override ConfigurationElement CreateNewElement() { return new RoleProviderSettings(); }
         protected override object GetElementKey(ConfigurationElement element)
         {

@@ -7,10 +7,6 @@ namespace BelvaLix.Membership.Configuration
     [ConfigurationCollection(typeof(UserProviderSettings))]
     public sealed class UserProviderSettingsCollection : ConfigurationElementCollection
     {
-        // Fields
-        private string currentRuleProvider = string.Empty;
-
-        // Methods
         protected override ConfigurationElement CreateNewElement()
         {
             return new UserProviderSettings();
@@ -21,7 +17,6 @@ namespace BelvaLix.Membership.Configuration
             return ((UserProviderSettings)element).Name;
         }
 
-        // Properties
         public UserProviderSettings this[int index]
         {
             get
@@ -40,7 +35,7 @@ namespace BelvaLix.Membership.Configuration
             }
         }
 
-        public UserProviderSettings this[string key]
+        new public UserProviderSettings this[string key]
         {
             get
             {
