@@ -14,7 +14,7 @@ namespace BelvaLix.Membership
         /// <summary>
         /// Resolved through HttpContext.Current, so it only works during a web request.
         /// </summary>
-        private string configPath
+        private string ConfigFilePath
         {
             get
             {
@@ -38,7 +38,7 @@ namespace BelvaLix.Membership
                     this._Doc.XmlResolver = null;
                     try
                     {
-                        this._Doc.Load(configPath);
+                        this._Doc.Load(ConfigFilePath);
                     }
                     catch (System.IO.FileNotFoundException) { }
                     catch (XmlException) { }
@@ -60,58 +60,58 @@ namespace BelvaLix.Membership
         }
         private void SaveXmlDocument()
         {
-            this.Doc.Save(configPath);
+            this.Doc.Save(ConfigFilePath);
         }
         #region 实现抽象方法
         public override string[] AllowUsers(string privilegeCode)
         {
             // The code is put straight into the XPath literal. A code containing a single quote
             // makes the expression invalid.
-            string node = String.Format("{0}/{1}[@{2}='{3}']/users[@allow]", ConfigPath, NodeName, Code, privilegeCode);
-            XmlNode userNode = XmlHelper.FindNode(this.Doc, node);
+            string xpath = String.Format("{0}/{1}[@{2}='{3}']/users[@allow]", ConfigPath, NodeName, Code, privilegeCode);
+            XmlNode userNode = XmlHelper.FindNode(this.Doc, xpath);
             if (userNode == null) { return new string[0]; }
             string values = XmlHelper.GetAttributeValue(userNode, "allow");
-            char[] deparator = new char[1] { ',' };
+            char[] separator = new char[1] { ',' };
             // Entries are stored with a trailing comma, e.g. "u1,u2,". RemoveEmptyEntries drops
             // the empty last piece, and an empty attribute gives no entries.
-            return values.Split(deparator, StringSplitOptions.RemoveEmptyEntries);
+            return values.Split(separator, StringSplitOptions.RemoveEmptyEntries);
         }
 
         public override string[] AllowRoles(string privilegeCode)
         {
-            string node = String.Format("{0}/{1}[@{2}='{3}']/roles[@allow]", ConfigPath, NodeName, Code, privilegeCode);
-            XmlNode userNode = XmlHelper.FindNode(this.Doc, node);
-            if (userNode == null) { return new string[0]; }
-            string values = XmlHelper.GetAttributeValue(userNode, "allow");
-            char[] deparator = new char[1] { ',' };
-            return values.Split(deparator, StringSplitOptions.RemoveEmptyEntries);
+            string xpath = String.Format("{0}/{1}[@{2}='{3}']/roles[@allow]", ConfigPath, NodeName, Code, privilegeCode);
+            XmlNode rolesNode = XmlHelper.FindNode(this.Doc, xpath);
+            if (rolesNode == null) { return new string[0]; }
+            string values = XmlHelper.GetAttributeValue(rolesNode, "allow");
+            char[] separator = new char[1] { ',' };
+            return values.Split(separator, StringSplitOptions.RemoveEmptyEntries);
         }
 
         public override string[] DenyUsers(string privilegeCode)
         {
-            string node = String.Format("{0}/{1}[@{2}='{3}']/users[@deny]", ConfigPath, NodeName, Code, privilegeCode);
-            XmlNode userNode = XmlHelper.FindNode(this.Doc, node);
+            string xpath = String.Format("{0}/{1}[@{2}='{3}']/users[@deny]", ConfigPath, NodeName, Code, privilegeCode);
+            XmlNode userNode = XmlHelper.FindNode(this.Doc, xpath);
             if (userNode == null) { return new string[0]; }
             string values = XmlHelper.GetAttributeValue(userNode, "deny");
-            char[] deparator = new char[1] { ',' };
-            return values.Split(deparator, StringSplitOptions.RemoveEmptyEntries);
+            char[] separator = new char[1] { ',' };
+            return values.Split(separator, StringSplitOptions.RemoveEmptyEntries);
         }
 
         public override string[] DenyRoles(string privilegeCode)
         {
-            string node = String.Format("{0}/{1}[@{2}='{3}']/roles[@deny]", ConfigPath, NodeName, Code, privilegeCode);
-            XmlNode userNode = XmlHelper.FindNode(this.Doc, node);
-            if (userNode == null) { return new string[0]; }
-            string values = XmlHelper.GetAttributeValue(userNode, "deny");
-            char[] deparator = new char[1] { ',' };
-            return values.Split(deparator, StringSplitOptions.RemoveEmptyEntries);
+            string xpath = String.Format("{0}/{1}[@{2}='{3}']/roles[@deny]", ConfigPath, NodeName, Code, privilegeCode);
+            XmlNode rolesNode = XmlHelper.FindNode(this.Doc, xpath);
+            if (rolesNode == null) { return new string[0]; }
+            string values = XmlHelper.GetAttributeValue(rolesNode, "deny");
+            char[] separator = new char[1] { ',' };
+            return values.Split(separator, StringSplitOptions.RemoveEmptyEntries);
         }
 
         public override void RemoveUserInPrivilege(string privilegeCode, string userID, bool isAllow)
         {
             string attr = isAllow ? "allow" : "deny";
-            string node = String.Format("{0}/{1}[@{2}='{3}']/users[@{4}]", ConfigPath, NodeName, Code, privilegeCode, attr);
-            XmlNode target = XmlHelper.FindNode(this.Doc, node);
+            string xpath = String.Format("{0}/{1}[@{2}='{3}']/users[@{4}]", ConfigPath, NodeName, Code, privilegeCode, attr);
+            XmlNode target = XmlHelper.FindNode(this.Doc, xpath);
             if (target == null) { return; }
             string values = XmlHelper.GetAttributeValue(target, attr);
             List<string> ids = new List<string>(values.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
@@ -126,8 +126,8 @@ namespace BelvaLix.Membership
         public override void RemoveRoleInPrivelege(string privelegeCode, string roleID, bool isAllow)
         {
             string attr = isAllow ? "allow" : "deny";
-            string node = String.Format("{0}/{1}[@{2}='{3}']/roles[@{4}]", ConfigPath, NodeName, Code, privelegeCode, attr);
-            XmlNode target = XmlHelper.FindNode(this.Doc, node);
+            string xpath = String.Format("{0}/{1}[@{2}='{3}']/roles[@{4}]", ConfigPath, NodeName, Code, privelegeCode, attr);
+            XmlNode target = XmlHelper.FindNode(this.Doc, xpath);
             if (target == null) { return; }
             string values = XmlHelper.GetAttributeValue(target, attr);
             List<string> ids = new List<string>(values.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
@@ -140,10 +140,8 @@ namespace BelvaLix.Membership
         public override void AddUserToPrivilege(string privilegeCode, string userID, bool isAllow)
         {
             string attr = isAllow ? "allow" : "deny";
-            // The format has five arguments but only four placeholders, so attr is ignored and the
-            // element is matched by code alone.
-            string node = String.Format("{0}/{1}[@{2}='{3}']", ConfigPath, NodeName, Code, privilegeCode, attr);
-            XmlNode target = XmlHelper.FindNode(this.Doc, node);
+            string xpath = String.Format("{0}/{1}[@{2}='{3}']", ConfigPath, NodeName, Code, privilegeCode);
+            XmlNode target = XmlHelper.FindNode(this.Doc, xpath);
             if (target == null)
             {
                 XmlNode parent = XmlHelper.FindNode(this.Doc, ConfigPath);
@@ -176,8 +174,8 @@ namespace BelvaLix.Membership
         public override void AddRoleToPrivilege(string privilegeCode, string roleID, bool isAllow)
         {
             string attr = isAllow ? "allow" : "deny";
-            string node = String.Format("{0}/{1}[@{2}='{3}']", ConfigPath, NodeName, Code, privilegeCode, attr);
-            XmlNode target = XmlHelper.FindNode(this.Doc, node);
+            string xpath = String.Format("{0}/{1}[@{2}='{3}']", ConfigPath, NodeName, Code, privilegeCode);
+            XmlNode target = XmlHelper.FindNode(this.Doc, xpath);
             if (target == null)
             {
                 XmlNode parent = XmlHelper.FindNode(this.Doc, ConfigPath);
