@@ -48,9 +48,9 @@ namespace BelvaLix.Membership.Module
             {
 
                 userIdentity.IsAuthenticated = true;
-                userIdentity.Name = userName.ToString();
+                userIdentity.Name = userName;
             }
-            //update the current user with the authenicated identity
+            //update the current user with the authenticated identity
             context.User = new RaldazaMembershipPrincipal(userIdentity);
 
         }
@@ -64,7 +64,7 @@ namespace BelvaLix.Membership.Module
             RaldazaMembershipIdentity userIdentity = new RaldazaMembershipIdentity();
             userIdentity.IsAuthenticated = false;
             userIdentity.Name = String.Empty;
-            //update the current user with the authenicated identity
+            //update the current user with the anonymous identity
             context.User = new RaldazaMembershipPrincipal(userIdentity);
         }
         #endregion

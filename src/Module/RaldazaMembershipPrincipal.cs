@@ -16,9 +16,9 @@ namespace BelvaLix.Membership.Module
         }
 
         #region Constructor(s)
-        public RaldazaMembershipPrincipal(IIdentity dentity)
+        public RaldazaMembershipPrincipal(IIdentity identity)
         {
-            this._Identity = dentity;
+            this._Identity = identity;
         }
         #endregion
 
