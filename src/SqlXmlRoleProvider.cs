@@ -21,7 +21,7 @@ namespace BelvaLix.Membership
         private const string RoleID = "roleID";
         #endregion
         #region properties
-        private string Connection
+        private string ConnectionString
         {
             get { return ConfigurationManager.ConnectionStrings[Settings.ConnectionString].ConnectionString; }
         }
@@ -106,7 +106,7 @@ namespace BelvaLix.Membership
             ps[0] = new SqlParameter("@RoleID", info.RoleID);
             ps[1] = new SqlParameter("@RoleName", info.RoleName);
             ps[2] = new SqlParameter("@Manager", info.Manager);
-            SqlHelper.ExecuteNonQuery(Connection, CommandType.StoredProcedure, "AddRole", ps);
+            SqlHelper.ExecuteNonQuery(ConnectionString, CommandType.StoredProcedure, "AddRole", ps);
             //加入角色
             XmlNode node = XmlHelper.FindNode(Doc, NodeName, RoleID,parentID, ConfigPath);
             // An unknown or empty parent ID makes the new role a top-level role directly under the
@@ -127,7 +127,7 @@ namespace BelvaLix.Membership
             SqlParameter[] ps = new SqlParameter[2];
             ps[0] = new SqlParameter("@RoleID", info.RoleID);
             ps[1] = new SqlParameter("@RoleName", info.RoleName);
-            SqlHelper.ExecuteNonQuery(Connection, CommandType.StoredProcedure, "ChangeRole", ps);
+            SqlHelper.ExecuteNonQuery(ConnectionString, CommandType.StoredProcedure, "ChangeRole", ps);
 
             XmlNode node = XmlHelper.FindNode(Doc, NodeName,RoleID, info.RoleID,ConfigPath);
             XmlHelper.UpdateNode(node, info);
@@ -141,7 +141,7 @@ namespace BelvaLix.Membership
         /// <returns>RoleInfo角色信息</returns>
         public override RoleInfo GetRole(string roleID)
         {
-            using (SqlDataReader dr = SqlHelper.ExecuteReader(Connection, CommandType.StoredProcedure, "GetRole", new SqlParameter("@RoleID", roleID)))
+            using (SqlDataReader dr = SqlHelper.ExecuteReader(ConnectionString, CommandType.StoredProcedure, "GetRole", new SqlParameter("@RoleID", roleID)))
             {
                 if (dr.Read())
                 {
@@ -170,7 +170,7 @@ namespace BelvaLix.Membership
             // T must have a public parameterless constructor, since CreateInstance is called by
             // full type name with no arguments.
             T result = (T)(t.Assembly.CreateInstance(t.FullName));
-            using (SqlDataReader dr = SqlHelper.ExecuteReader(Connection, CommandType.StoredProcedure, "GetRole", new SqlParameter("@RoleID", roleID)))
+            using (SqlDataReader dr = SqlHelper.ExecuteReader(ConnectionString, CommandType.StoredProcedure, "GetRole", new SqlParameter("@RoleID", roleID)))
             {
                 if (dr.Read())
                 {
@@ -199,7 +199,7 @@ namespace BelvaLix.Membership
         public override void Delete(string roleID)
         {
             //关联的用户将自动删除
-            SqlHelper.ExecuteNonQuery(Connection, CommandType.StoredProcedure, "Deleterole", new SqlParameter("@RoleID", roleID));
+            SqlHelper.ExecuteNonQuery(ConnectionString, CommandType.StoredProcedure, "Deleterole", new SqlParameter("@RoleID", roleID));
             XmlNode node = XmlHelper.FindNode(Doc,NodeName, RoleID, roleID, ConfigPath);
             XmlNode root = XmlHelper.FindNode(Doc, ConfigPath);
             // Root is looked up before the null check, but it is only used when the role node
@@ -222,7 +222,7 @@ namespace BelvaLix.Membership
         public override List<RoleInfo> GetRoles()
         {
             List<RoleInfo> result = new List<RoleInfo>();
-            using (SqlDataReader dr = SqlHelper.ExecuteReader(Connection, CommandType.StoredProcedure, "GetRoles", null))
+            using (SqlDataReader dr = SqlHelper.ExecuteReader(ConnectionString, CommandType.StoredProcedure, "GetRoles", null))
             {
                 while (dr.Read())
                 {
@@ -240,8 +240,7 @@ namespace BelvaLix.Membership
         public override List<RoleInfo> GetChildRoles(string roleID)
         {
             List<RoleInfo> result = new List<RoleInfo>();
-            // Depth 1 is passed; per the deep parameter's documentation, 0 means one level only,
-            // so the exact number of levels returned depends on GetChildNode.
+            // Depth 1: the direct children only.
             string[] roleIds = GetChildRoles(roleID,1);
             for (int i = 0; i < roleIds.Length; i++)
             {
@@ -260,7 +259,7 @@ namespace BelvaLix.Membership
         public override List<RoleInfo> GetUserRoles(string userID)
         {
             List<RoleInfo> roles = new List<RoleInfo>();
-            using (SqlDataReader dr = SqlHelper.ExecuteReader(Connection, CommandType.StoredProcedure, "GetUserRoles", new SqlParameter("@UserID", userID)))
+            using (SqlDataReader dr = SqlHelper.ExecuteReader(ConnectionString, CommandType.StoredProcedure, "GetUserRoles", new SqlParameter("@UserID", userID)))
             {
                 while (dr.Read())
                 {
@@ -279,7 +278,7 @@ namespace BelvaLix.Membership
         public override List<UserInfo> GetRoleUsers(string roleID)
         {
             List<UserInfo> users = new List<UserInfo>();
-            using (SqlDataReader dr = SqlHelper.ExecuteReader(Connection, CommandType.StoredProcedure, "GetRoleUsers", new SqlParameter("@RoleID", roleID)))
+            using (SqlDataReader dr = SqlHelper.ExecuteReader(ConnectionString, CommandType.StoredProcedure, "GetRoleUsers", new SqlParameter("@RoleID", roleID)))
             {
                 while (dr.Read())
                 {
@@ -324,7 +323,7 @@ namespace BelvaLix.Membership
             SqlParameter[] ps = new SqlParameter[2];
             ps[0] = new SqlParameter("@UserID", userID);
             ps[1] = new SqlParameter("@RoleID", roleID);
-            SqlHelper.ExecuteNonQuery(Connection, CommandType.StoredProcedure, "AddUserToRole", ps);
+            SqlHelper.ExecuteNonQuery(ConnectionString, CommandType.StoredProcedure, "AddUserToRole", ps);
         }
 
         /// <summary>
@@ -337,7 +336,7 @@ namespace BelvaLix.Membership
             SqlParameter[] ps = new SqlParameter[2];
             ps[0] = new SqlParameter("@UserID", userID);
             ps[1] = new SqlParameter("@RoleID", roleID);
-            SqlHelper.ExecuteNonQuery(Connection, CommandType.StoredProcedure, "RemoveUserInRole", ps);
+            SqlHelper.ExecuteNonQuery(ConnectionString, CommandType.StoredProcedure, "RemoveUserInRole", ps);
         }
         /// <summary>
         /// 获得指定角色的所有子角色
@@ -473,7 +472,7 @@ namespace BelvaLix.Membership
         public override List<RoleInfo> GetManagerRoles(string userID)
         {
             List<RoleInfo> roles = new List<RoleInfo>();
-            using (SqlDataReader dr = SqlHelper.ExecuteReader(Connection, CommandType.StoredProcedure, "GetManagerRoles", new SqlParameter("@UserID", userID)))
+            using (SqlDataReader dr = SqlHelper.ExecuteReader(ConnectionString, CommandType.StoredProcedure, "GetManagerRoles", new SqlParameter("@UserID", userID)))
             {
                 while (dr.Read())
                 {
