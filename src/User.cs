@@ -43,9 +43,9 @@ namespace BelvaLix.Membership {
                     CustomPropertyAttribute attr = (CustomPropertyAttribute)Attribute.GetCustomAttribute(p, typeof(CustomPropertyAttribute));
                     string pattern = string.Empty;
                     if (string.IsNullOrEmpty(attr.Name)) {
-                        pattern = string.Format("{0}", p.Name);
+                        pattern = p.Name;
                     } else {
-                        pattern = string.Format("{0}", attr.Name);
+                        pattern = attr.Name;
                     }
                     XmlNode n = root.SelectSingleNode(pattern);
                     if (n != null) {
@@ -68,8 +68,8 @@ namespace BelvaLix.Membership {
                                 System.IO.MemoryStream mem = new System.IO.MemoryStream(loObject);
                                 mem.Position = 0;
                                 XmlReader xreader = XmlReader.Create(mem);
-                                object csr = serializer.Deserialize(xreader);
-                                p.SetValue(this, csr, null);
+                                object value = serializer.Deserialize(xreader);
+                                p.SetValue(this, value, null);
                                 mem.Dispose();
                             }
                         } catch (Exception ex) {
@@ -314,10 +314,10 @@ namespace BelvaLix.Membership {
         /// <summary>
         /// 获得所有指定登入类型用户
         /// </summary>
-        /// <param name="stauts">登入状态</param>
+        /// <param name="status">登入状态</param>
         /// <returns>List&lt;UserInfo&gt;类型,所有指定输入类型用户的列表信息</returns>
-        public static List<UserInfo> GetUsers(UserStatus stauts) {
-            return Provider.GetUsers(stauts);
+        public static List<UserInfo> GetUsers(UserStatus status) {
+            return Provider.GetUsers(status);
         }
         /// <summary>
         /// 获得指定期间注册用户
@@ -345,8 +345,8 @@ namespace BelvaLix.Membership {
         public static void ForceChangePassword(string userID, string password) {
             // A reset password is generated first and then used as the old password, so the change
             // does not need the user's current password.
-            string n = Provider.CreateNewPassword(userID);
-            Provider.ChangePassword(userID, n, password);
+            string resetPassword = Provider.CreateNewPassword(userID);
+            Provider.ChangePassword(userID, resetPassword, password);
         }
 
         /// <summary>
