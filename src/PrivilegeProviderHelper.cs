@@ -65,7 +65,7 @@ namespace BelvaLix.Membership
                             throw new Exception(String.Format("未能找到程序集：{0}", assemblyName));
                         }
                         object provider = providerAssembly.CreateInstance(providerTypeName);
-                        if ((provider) is PrivilegeProvider)
+                        if (provider is PrivilegeProvider)
                         {
                             // Settings are attached before the instance is published.
                             ((PrivilegeProvider)provider).Settings = settings;

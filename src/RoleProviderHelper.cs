@@ -68,7 +68,7 @@ namespace BelvaLix.Membership
                             throw new Exception(string.Format("未能找到程序集：{0}", assemblyName));
                         }
                         object provider = providerAssembly.CreateInstance(providerTypeName);
-                        if ((provider) is RoleProvider)
+                        if (provider is RoleProvider)
                         {
                             // Settings are attached before the instance is published, so callers
                             // never see a provider without its configuration.
