@@ -40,14 +40,14 @@ namespace BelvaLix.Membership
         /// </summary>
         public virtual ValidateResult IsUserCanPass(string privilegeCode, string userID)
         {
-            foreach (string userid in this.DenyUsers(privilegeCode))
+            foreach (string deniedUserID in this.DenyUsers(privilegeCode))
             {
-                if (userid == userID) { return ValidateResult.Deny; }//如果上面的操作不存在，则继续以下的操作
+                if (deniedUserID == userID) { return ValidateResult.Deny; }//如果上面的操作不存在，则继续以下的操作
             }
 
-            foreach (string userid in this.AllowUsers(privilegeCode))
+            foreach (string allowedUserID in this.AllowUsers(privilegeCode))
             {
-                if (userid == userID) { return ValidateResult.Allow; }
+                if (allowedUserID == userID) { return ValidateResult.Allow; }
             }
             //得到用户的角色集合
             RoleInfo[] roles = User.GetUserRoles(userID).ToArray();
@@ -89,9 +89,9 @@ namespace BelvaLix.Membership
         /// </summary>
         public virtual ValidateResult IsRoleCanPass(string privilegeCode, string roleId)
         {
-            foreach (string roleid in this.DenyRoles(privilegeCode))
+            foreach (string deniedRoleID in this.DenyRoles(privilegeCode))
             {
-                if (roleid == roleId) { return ValidateResult.Deny; }//如果上面的操作不存在，则继续以下的操作
+                if (deniedRoleID == roleId) { return ValidateResult.Deny; }//如果上面的操作不存在，则继续以下的操作
             }
             string[] arrAllowRoles = this.AllowRoles(privilegeCode);
             for (int i = 0; i < arrAllowRoles.Length; i++)
@@ -139,9 +139,9 @@ namespace BelvaLix.Membership
         public virtual ValidateResult IsRoleCanPass(string privilegeCode, string roleID, int deep)
         {
 
-            foreach (string roleid in this.DenyRoles(privilegeCode))
+            foreach (string deniedRoleID in this.DenyRoles(privilegeCode))
             {
-                if (roleid == roleID) { return ValidateResult.Deny; }//如果上面的操作不存在，则继续以下的操作
+                if (deniedRoleID == roleID) { return ValidateResult.Deny; }//如果上面的操作不存在，则继续以下的操作
             }
 
             string[] arrAllowRoles = this.AllowRoles(privilegeCode);
